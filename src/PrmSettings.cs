@@ -218,7 +218,7 @@ namespace PRMZINSTPIA
       {
         // Deletes only when the subkey exists, because DeleteSubKeyTree throws for a missing key;
         // running it twice is harmless.
-        if ((key != null) && (Array.IndexOf(key.GetSubKeyNames(), toolName) >= 0))
+        if ((key != null) && Array.Exists(key.GetSubKeyNames(), name => String.Equals(name, toolName, StringComparison.OrdinalIgnoreCase)))
         {
           key.DeleteSubKeyTree(toolName);
         }

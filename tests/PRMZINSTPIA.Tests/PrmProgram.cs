@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Security;
+using System.Xml.Linq;
 
 namespace PRMZINSTPIA.Tests
 {
@@ -19,6 +21,41 @@ namespace PRMZINSTPIA.Tests
       string path = Path.Combine(Path.GetTempPath(), "prmreg-" + Guid.NewGuid().ToString("N"));
       Directory.CreateDirectory(path);
       return (path);
+    }
+
+    /// <summary>
+    /// Writes one key under HKLM\SOFTWARE\WELBETOR\PRM in Mono's layout: a folder a key, with its
+    /// name and value pairs (int or string) in values.xml.
+    /// </summary>
+    public static void WriteKey(string registryFolder, string keyPath, params object[] namesAndValues)
+    {
+      string folder = KeyFolder(registryFolder, keyPath);
+      Directory.CreateDirectory(folder);
+      string values = "";
+      for (int i = 0; i < namesAndValues.Length; i += 2)
+      {
+        values += String.Format("<value name=\"{0}\" type=\"{1}\">{2}</value>\n", namesAndValues[i],
+                                (namesAndValues[i + 1] is int) ? "int" : "string",
+                                SecurityElement.Escape(namesAndValues[i + 1].ToString()));
+      }
+      File.WriteAllText(Path.Combine(folder, "values.xml"), "<values>\n" + values + "</values>\n");
+    }
+
+    /// <summary>
+    /// A value of a key written by the program, or null when the key or the value is missing.
+    /// </summary>
+    public static string ReadValue(string registryFolder, string keyPath, string name)
+    {
+      string file = Path.Combine(KeyFolder(registryFolder, keyPath), "values.xml");
+      return (File.Exists(file)
+        ? XDocument.Load(file).Root.Elements("value").Where(v => (string)v.Attribute("name") == name)
+                   .Select(v => v.Value).FirstOrDefault()
+        : null);
+    }
+
+    public static string KeyFolder(string registryFolder, string keyPath)
+    {
+      return (Path.Combine(registryFolder, "LocalMachine/software/welbetor/prm", keyPath.ToLowerInvariant()));
     }
 
     /// <summary>
