@@ -85,7 +85,7 @@ namespace PRMZINSTPIA
             {
               clientServerSetConnectionList[i] 
                 = (ClientServerSetConnection) Marshal.PtrToStructure(
-                    new IntPtr(serverSetConnectionAddress.ToInt32() + (structureLength * i)), 
+                    new IntPtr(serverSetConnectionAddress.ToInt64() + (structureLength * i)), 
                     typeof(ClientServerSetConnection));
               // Upper-cased and deduplicated the same way as the registry path, so both sources
               // produce comparable lists.

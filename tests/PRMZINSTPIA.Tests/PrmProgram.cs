@@ -62,7 +62,8 @@ namespace PRMZINSTPIA.Tests
     /// The command line is split at spaces, as the shell splits an unquoted variable, so that its
     /// embedded quotes reach the program's own splitter as written.
     /// </summary>
-    public static int Run(string registryFolder, string commandLine, out string output)
+    public static int Run(string registryFolder, string commandLine, out string output,
+                          string loginSettingsFile = null)
     {
       ProcessStartInfo info = new ProcessStartInfo("mono");
       info.Arguments = "PRMZINSTPIA.exe" + String.Concat(
@@ -72,6 +73,11 @@ namespace PRMZINSTPIA.Tests
       info.RedirectStandardOutput = true;
       info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registryFolder;
       info.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.Combine(STUBS_DIR, "lib");
+      info.EnvironmentVariables.Remove("PRM_LOGIN_CONFIG");
+      if (loginSettingsFile != null)
+      {
+        info.EnvironmentVariables["PRM_LOGIN_CONFIG"] = loginSettingsFile;
+      }
       using (Process process = Process.Start(info))
       {
         output = process.StandardOutput.ReadToEnd();
