@@ -387,17 +387,18 @@ namespace PrmDbServer
         switch (procedure.ToUpperInvariant())
         {
           case "INSERT_HELPERDET":
-          case "UPDATE_HELPERDET":
-            if ((row != null) != (procedure.ToUpperInvariant() == "UPDATE_HELPERDET"))
+            if (row != null)
             {
-              return ((row != null) ? RESULT_TOOL_EXISTING : RESULT_TOOL_NOT_FOUND);
+              return (RESULT_TOOL_EXISTING);
             }
-            newRow = new HelperRow();
-            newRow.ToolName = toolName;
-            newRow.Link = (string)parameters["@I_LINK"];
-            newRow.WorkFolder = (string)parameters["@I_WORK_FOLDER"];
-            newRow.Parameter = (string)parameters["@I_PARAMETER"];
-            newRow.UserId = (string)parameters["@I_USER_ID"];
+            newRow = NewRow(toolName, parameters);
+            break;
+          case "UPDATE_HELPERDET":
+            if (row == null)
+            {
+              return (RESULT_TOOL_NOT_FOUND);
+            }
+            newRow = NewRow(toolName, parameters);
             break;
           case "DELETE_HELPERDET":
             if (row == null)
@@ -414,6 +415,17 @@ namespace PrmDbServer
         }
         m_pending.Add(Tuple.Create(procedure, toolName, newRow));
         return (RESULT_SUCCESS);
+      }
+
+      private static HelperRow NewRow(string toolName, Dictionary<string, object> parameters)
+      {
+        HelperRow row = new HelperRow();
+        row.ToolName = toolName;
+        row.Link = (string)parameters["@I_LINK"];
+        row.WorkFolder = (string)parameters["@I_WORK_FOLDER"];
+        row.Parameter = (string)parameters["@I_PARAMETER"];
+        row.UserId = (string)parameters["@I_USER_ID"];
+        return (row);
       }
 
       /// <summary>

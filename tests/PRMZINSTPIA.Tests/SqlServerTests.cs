@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -60,7 +61,7 @@ namespace PRMZINSTPIA.Tests
         Assert.Equal(0, PrmProgram.Run(m_registry, "\"Device Viewer\" /u", out output));
         Assert.Equal("Unregistering Device Viewer from 127.0.0.1," + m_server.Port + "... OK\n", output);
         Assert.Null(m_server.GetRow("Device Viewer"));
-        Assert.False(System.IO.Directory.Exists(PrmProgram.KeyFolder(m_registry, "PlugIn/Device Viewer")));
+        Assert.False(Directory.Exists(PrmProgram.KeyFolder(m_registry, "PlugIn/Device Viewer")));
       }
     }
 
@@ -72,7 +73,7 @@ namespace PRMZINSTPIA.Tests
       Assert.Equal(1, PrmProgram.Run(m_registry, "\"Busy Tool\" /U", out output));
       Assert.EndsWith("... ERROR - Tool is in use\n", output);
       Assert.NotNull(m_server.GetRow("Busy Tool"));
-      Assert.False(System.IO.Directory.Exists(PrmProgram.KeyFolder(m_registry, "PlugIn/Busy Tool")));
+      Assert.False(Directory.Exists(PrmProgram.KeyFolder(m_registry, "PlugIn/Busy Tool")));
     }
 
     [Fact]
