@@ -30,6 +30,7 @@ namespace PrmDbServer
     private const int RESULT_TOOL_NOT_FOUND = -25020;
     private const int RESULT_TOOL_EXISTING = -25021;
     private const int RESULT_TOOL_IN_USE = -25022;
+    private const string SERVER_NAME = "PrmDbServer";
 
     private TcpListener m_listener;
     private string m_userId;
@@ -232,13 +233,11 @@ namespace PrmDbServer
           return (false);
         }
         WriteEnvChange(writer, 7, new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 }, new byte[0]);
-        string programName = "PrmDbServer";
         writer.Write((byte)0xAD);
-        writer.Write((ushort)(10 + (programName.Length * 2)));
+        writer.Write((ushort)(10 + (SERVER_NAME.Length * 2)));
         writer.Write((byte)1);
         writer.Write(new byte[] { 0x74, 0x00, 0x00, 0x04 });
-        writer.Write((byte)programName.Length);
-        writer.Write(Encoding.Unicode.GetBytes(programName));
+        WriteBVarChar(writer, SERVER_NAME);
         writer.Write(new byte[] { 15, 0, 0x07, 0xD0 });
         WriteDone(writer, 0xFD, 0, 0);
         return (true);
@@ -365,11 +364,9 @@ namespace PrmDbServer
 
         writer.Write((byte)0x79);
         writer.Write(0);
-        string outputName = "@O_RESULT_CODE";
         writer.Write((byte)0xAC);
         writer.Write((ushort)outputOrdinal);
-        writer.Write((byte)outputName.Length);
-        writer.Write(Encoding.Unicode.GetBytes(outputName));
+        WriteBVarChar(writer, "@O_RESULT_CODE");
         writer.Write((byte)0x01);
         writer.Write(0);
         writer.Write((ushort)0);
@@ -464,18 +461,25 @@ namespace PrmDbServer
 
       private static void WriteError(BinaryWriter writer, int number, string text)
       {
-        string serverName = "PrmDbServer";
         writer.Write((byte)0xAA);
-        writer.Write((ushort)(15 + ((text.Length + serverName.Length) * 2)));
+        writer.Write((ushort)(15 + ((text.Length + SERVER_NAME.Length) * 2)));
         writer.Write(number);
         writer.Write((byte)1);
         writer.Write((byte)14);
         writer.Write((ushort)text.Length);
         writer.Write(Encoding.Unicode.GetBytes(text));
-        writer.Write((byte)serverName.Length);
-        writer.Write(Encoding.Unicode.GetBytes(serverName));
-        writer.Write((byte)0);
+        WriteBVarChar(writer, SERVER_NAME);
+        WriteBVarChar(writer, "");
         writer.Write(0);
+      }
+
+      /// <summary>
+      /// B_VARCHAR: length in characters as one byte, then UTF-16LE.
+      /// </summary>
+      private static void WriteBVarChar(BinaryWriter writer, string text)
+      {
+        writer.Write((byte)text.Length);
+        writer.Write(Encoding.Unicode.GetBytes(text));
       }
     }
 
