@@ -127,8 +127,9 @@ namespace PRMZINSTPIA
     /// </summary>
     public static void GetPrmDbCredential(out string prmDbUserId, out string prmDbPassword)
     {
-        prmDbUserId = (string)Registry.GetValue(REGKEY_PRM_DATABASE, REGVALUE_USERID, DEFAULT_DB_USERID);
-        prmDbPassword = (string) Registry.GetValue(REGKEY_PRM_DATABASE, REGVALUE_PASSWORD, DEFAULT_DB_PASSWORD_ENCRYPTED);
+        // Registry.GetValue returns null, not the default, when the key itself does not exist.
+        prmDbUserId = (string)(Registry.GetValue(REGKEY_PRM_DATABASE, REGVALUE_USERID, DEFAULT_DB_USERID) ?? DEFAULT_DB_USERID);
+        prmDbPassword = (string)(Registry.GetValue(REGKEY_PRM_DATABASE, REGVALUE_PASSWORD, DEFAULT_DB_PASSWORD_ENCRYPTED) ?? DEFAULT_DB_PASSWORD_ENCRYPTED);
     
         // The output buffer gets the encrypted string's length as capacity, on the assumption that
         // the decrypted text is no longer than its encrypted form.
@@ -166,10 +167,13 @@ namespace PRMZINSTPIA
             {
               foreach (string multiServerSet in multiServerSetKey.GetSubKeyNames())
               {
-                string serverName = ((string) multiServerSetKey.OpenSubKey(multiServerSet).GetValue(REGVALUE_PRMSERVER_NAME, String.Empty)).ToUpper();
-                if ((serverName != String.Empty) && (serverNameList.IndexOf(serverName) < 0))
+                using (RegistryKey multiServerSetSubKey = multiServerSetKey.OpenSubKey(multiServerSet))
                 {
-                  serverNameList.Add(serverName);
+                  string serverName = ((string) multiServerSetSubKey.GetValue(REGVALUE_PRMSERVER_NAME, String.Empty)).ToUpper();
+                  if ((serverName != String.Empty) && (serverNameList.IndexOf(serverName) < 0))
+                  {
+                    serverNameList.Add(serverName);
+                  }
                 }
               }
             }
@@ -181,16 +185,16 @@ namespace PRMZINSTPIA
 
     public static string GetPrmInstallationPath()
     {
-      return ((string)Registry.GetValue(REGKEY_PRM_COMMON, REGVALUE_TOP, String.Empty));
+      return ((string)(Registry.GetValue(REGKEY_PRM_COMMON, REGVALUE_TOP, String.Empty) ?? String.Empty));
     }
 
     public static void GetPrmVersion(out int version, out int revision, out int subrevision)
     {
-      // The cast to int throws if a value exists with a non-DWORD type. Missing values read as 0,
-      // giving version 0.0.0.
-      version = (int)Registry.GetValue(REGKEY_PRM_COMMON, REGVALUE_VERSION, 0);
-      revision = (int)Registry.GetValue(REGKEY_PRM_COMMON, REGVALUE_REVISION, 0);
-      subrevision = (int)Registry.GetValue(REGKEY_PRM_COMMON, REGVALUE_SUBREVISION, 0);
+      // The cast to int throws if a value exists with a non-DWORD type. Missing values, or a missing
+      // key, read as 0, giving version 0.0.0.
+      version = (int)(Registry.GetValue(REGKEY_PRM_COMMON, REGVALUE_VERSION, 0) ?? 0);
+      revision = (int)(Registry.GetValue(REGKEY_PRM_COMMON, REGVALUE_REVISION, 0) ?? 0);
+      subrevision = (int)(Registry.GetValue(REGKEY_PRM_COMMON, REGVALUE_SUBREVISION, 0) ?? 0);
     }
 
     /// <summary>
@@ -201,12 +205,14 @@ namespace PRMZINSTPIA
     {
       using (RegistryKey key = Registry.LocalMachine.CreateSubKey(REGKEY_PRM_PLUGIN))
       {
-        RegistryKey subKey = key.CreateSubKey(toolName);
-        if (subKey != null)
+        using (RegistryKey subKey = key.CreateSubKey(toolName))
         {
-          subKey.SetValue(REGVALUE_PLUGIN_PROGRAM_NAME, toolName);
-          subKey.SetValue(REGVALUE_PLUGIN_REVISION, revision);
-          subKey.SetValue(REGVALUE_PLUGIN_VENDOR_NAME, vendorName);
+          if (subKey != null)
+          {
+            subKey.SetValue(REGVALUE_PLUGIN_PROGRAM_NAME, toolName);
+            subKey.SetValue(REGVALUE_PLUGIN_REVISION, revision);
+            subKey.SetValue(REGVALUE_PLUGIN_VENDOR_NAME, vendorName);
+          }
         }
       }
       return;
