@@ -274,7 +274,7 @@ namespace PRMZINSTPIA
     {
       m_prmSettings = new PrmSettings();
       // Versions before 3.1.0 use Oracle, and 3.1.0 and later use SQL Server.
-      m_isOracle = m_prmSettings.PrmVersion.IsBefore(3, 1, 0) ? true : false;
+      m_isOracle = m_prmSettings.PrmVersion.IsBefore(3, 1, 0);
       // Sets the declared size of the user-id parameter: 32 before 3.2.0, and the login library's
       // maximum from then on.
       m_userIdLength = m_prmSettings.PrmVersion.IsBefore(3, 2, 0) ?
