@@ -86,8 +86,8 @@ namespace PRMZINSTPIA
     }
 
     /// <summary>
-    /// The literal string "NULL" (any case) becomes a database NULL. This also catches
-    /// DBNull.Value, whose ToString is empty, so it is not matched and is passed through as-is.
+    /// The literal string "NULL" (any case) becomes a database NULL. DBNull.Value, whose ToString
+    /// is empty, is not matched and is passed through as-is.
     /// </summary>
     private DbParameter AddParameter(DbParameterCollection parameters, 
                                      string parameterName, 

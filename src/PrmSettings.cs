@@ -58,7 +58,7 @@ namespace PRMZINSTPIA
     }
     /// <summary>
     /// Lexicographic comparison, for example 3.1.5 is before 3.2.0 because the revisions differ,
-    /// and the subrevision is never consulted.
+    /// and the subrevision is consulted only when version and revision are equal.
     /// </summary>
     public bool IsBefore(int version, int revision, int subrevision)
     {
